@@ -7,7 +7,6 @@ using Serilog;
 using System.Globalization;
 using System.Runtime;
 using System.Web;
-using UtilityClasses;
 using OCT.ICD11;
 using OCT.StringStreamNS;
 using OCT.Utilities;

@@ -20,8 +20,6 @@ using System.Linq;
 using System.Security.Claims;
 using System.Threading.Tasks;
 using static System.Net.Mime.MediaTypeNames;
-using static OCT.NewIndex.NewIndex;
-using static OCT.PostCoordination.Constants;
 
 namespace ICDAPI.Controllers
 {

@@ -13,7 +13,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;
 using OCT;
 using OCT.Base;
-using OCT.Index;
 using OCT.InMemory;
 using OCT.LinearizationsNS;
 using OCT.NewIndex;

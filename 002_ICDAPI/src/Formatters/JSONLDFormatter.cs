@@ -15,7 +15,6 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Unicode;
 using System.Threading.Tasks;
-using static OCT.Base.PostCoordinationBase;
 using System.Net.Http;
 using Microsoft.Extensions.Primitives;
 using Microsoft.Extensions.Configuration;

@@ -3,9 +3,7 @@ using System.Linq;
 using ICDAPI.Swagger;
 using OCT.Base;
 using OCT.InMemory;
-using OCT.QualifyingType;
-using OCT.StatisticsTable;
-using static ICD_API.Controllers.CodingToolController;
+using static ICDAPI.Controllers.CT11Controller;
 
 namespace ICDAPI.Models
 {

@@ -1,10 +1,7 @@
 using ICDAPI.Swagger;
 using OCT.Base;
 using Microsoft.AspNetCore.Mvc;
-using OCT.QualifyingType;
-using OCT.ValueSets;
 using Microsoft.AspNetCore.Mvc.Rendering;
-using OCT.SearchTable;
 
 namespace ICDAPI.Models
 {

@@ -22,7 +22,7 @@ namespace ICDAPI.Models
 
         public static string[] ValidValuesForPropertiesToBeSearchedLinearization = ["Title", "FullySpecifiedName", "Definition", "Exclusion", "IndexTerm", "RelatedImpairment", "CodingNote"];
         public static string[] ValidValuesForPropertiesToBeSearchedFoundation = ["Title", "Synonym", "NarrowerTerm", "FullySpecifiedName", "RelatedImpairment", "Definition", "Exclusion"];
-        public static (bool, string[]) GetValidValues(string inputValue, PropertyTypeEnumForValidity propertyTypeForValidty)
+        public static (bool flag, string[] processedItems) GetValidValues(string inputValue, PropertyTypeEnumForValidity propertyTypeForValidty)
         {
             string[] allowedValues;
             switch (propertyTypeForValidty)

@@ -5,7 +5,6 @@ using OCT.Base;
 using OCT.InMemory;
 using OCT.LinearizationsNS;
 using OCT.NewIndex;
-using OCT.NewIndex.Proto;
 using OCT.ICD11;
 
 namespace ICDAPI.Searching

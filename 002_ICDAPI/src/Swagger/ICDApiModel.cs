@@ -1,9 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json.Serialization;
-using OCT.QualifyingType;
 using Swashbuckle.AspNetCore.SwaggerGen;
-using OCT.StatisticsTable;
 using OCT.Base;
 
 namespace ICDAPI.Swagger
