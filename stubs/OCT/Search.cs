@@ -148,7 +148,7 @@ namespace OCT.NewIndex
                         var words = text == null ? null : Tokenize(text).Select(t => t.Word).ToArray();
                         if (words?.Length > 0)
                         {
-                            e.Values.Add(new Val { Prop = p, Label = text, Reference = v.Reference, Words = words });
+                            e.Values.Add(new Val(p, text, v.Reference, words));
                         }
                     }
                 }
@@ -386,13 +386,7 @@ namespace OCT.NewIndex
             public readonly List<Val> Values = new List<Val>();
         }
 
-        private class Val
-        {
-            public string Prop;
-            public string Label;
-            public string Reference;
-            public string[] Words;
-        }
+        private record Val(string Prop, string Label, string Reference, string[] Words);
     }
 
     public class AutoCodingSearchResult
@@ -416,7 +410,7 @@ namespace OCT.NewIndex
 
         public AutoCoding(SingleIndex index) { _index = index; }
 
-        /// <summary>The best matching title or term; no match (null texts, score 0) below the threshold (0.75 when null)</summary>
+        /// <summary>No match (null texts, score 0) below the threshold (0.75 when null)</summary>
         public AutoCodingSearchResult GetBestMatch(string searchText, IEnumerable<string> subtreeFilters, double? matchThreshold)
         {
             return _index?.BestMatch(searchText, subtreeFilters, matchThreshold ?? 0.75) ?? new AutoCodingSearchResult { SearchText = searchText };

@@ -1,0 +1,60 @@
+using System.Net.Http.Headers;
+using System.Text.Json;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.TestHost;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Configuration;
+
+namespace ICDAPI.Tests;
+
+/// <summary>
+/// The API as Program.Main and Startup join it, run on the test server in the container environment
+/// with the settings a test gives on top of appsettings.json (as the command line would)
+/// </summary>
+public class ApiFactory : WebApplicationFactory<Startup>
+{
+    private readonly Dictionary<string, string> _settings = new()
+    {
+        ["acceptLicense"] = "true",
+        ["authorizationNotRequired"] = "true",
+        ["allowhttp"] = "true",
+    };
+
+    public ApiFactory(params (string Key, string Value)[] settings)
+    {
+        foreach (var (key, value) in settings)
+        {
+            _settings[key] = value;
+        }
+    }
+
+    protected override void ConfigureWebHost(IWebHostBuilder builder)
+    {
+        builder.UseEnvironment("container");
+        // Kestrel runs with AllowSynchronousIO (Program.cs); the test server is set the same way
+        builder.ConfigureServices(s => s.Configure<TestServerOptions>(o => o.AllowSynchronousIO = true));
+        builder.ConfigureAppConfiguration((_, config) => config.AddInMemoryCollection(_settings));
+    }
+
+    /// <summary>A client sending the headers the API asks for</summary>
+    public HttpClient Client(string language = "en")
+    {
+        var client = CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+        client.DefaultRequestHeaders.Add("API-Version", "v2");
+        client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+        client.DefaultRequestHeaders.AcceptLanguage.Add(new StringWithQualityHeaderValue(language));
+        return client;
+    }
+
+    public static async Task<JsonElement> Json(HttpResponseMessage response)
+    {
+        Assert.Equal(System.Net.HttpStatusCode.OK, response.StatusCode);
+        return JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
+    }
+}
+
+/// <summary>One API with the default settings, shared by the tests of a class</summary>
+public class DefaultApi : ApiFactory
+{
+}
