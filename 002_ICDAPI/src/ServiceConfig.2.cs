@@ -299,7 +299,7 @@ public class ServiceConfig
             }
 
 
-            Task<HttpHelper.GetWebFileResult> b = HttpHelper.GetWebFileToLocalFolderAsync("https://icdcdn.who.int/customversions/", ApplicationCacheFolder, versionFN ?? "");
+            Task<HttpHelper.GetWebFileResult> b = HttpHelper.GetWebFileToLocalFolderAsync(_appConfig.GetValue("customVersionsUrl", "https://icdcdn.who.int/customversions/"), ApplicationCacheFolder, versionFN ?? "");
             var r = b.Result;
             _onlineVersionsChecked = true;
             if (r == HttpHelper.GetWebFileResult.FileDownloaded)
@@ -614,8 +614,41 @@ public class ServiceConfig
 
     public void RefreshICD11()
     {
+        var icd11pbfsSasToken = _appConfig.GetValue<string>("icd11pbfsSasToken");
 
+        foreach (var icd11Version in _icd11Conf.versions.Where(v => v.dailyUpdates))
+        {
+            Console.WriteLine("Refreshing " + icd11Version.TheSource);
+            InMemoryOntology newFoundation;
+            if (icd11Version.TheSource.StartsWith("cloud"))
+            {
+                newFoundation = ICD11RelatedExtensions.CreateFromCloudUsingVersionText(icd11Version.TheSource, ApplicationCacheFolder, icd11pbfsSasToken);
+            }
+            else
+            {
+                newFoundation = InMemoryOntology.ProtoCreateFromSerialization(icd11Version.TheSource);
+            }
 
+            var oldFoundation = _historicalFoundations[icd11Version.versionIdentifier];
+            foreach (var oldOnt in oldFoundation.Linearizations.Cast<IOntology>().Append(oldFoundation))
+            {
+                _linConfiguration.Remove(oldOnt as ILinearization ?? (ILinearization)null);
+                _ontConfiguration.Remove(oldOnt);
+                _cachedProperties.Remove(oldOnt);
+            }
+            OntToVersionId.Remove(oldFoundation);
+
+            _historicalFoundations[icd11Version.versionIdentifier] = newFoundation;
+            OntToVersionId.Add(newFoundation, icd11Version.versionIdentifier);
+            if (icd11Version.defaultVersion)
+            {
+                _icd11Foundation = newFoundation;
+            }
+
+            _cachedProperties.Add(newFoundation, newFoundation.Properties.Where(p => this.ICD11Conf.includedFoundationProperties.Contains(p.PropertyID)).ToList());
+            _ontConfiguration.Add(newFoundation, icd11Version);
+            ConfigureLinearizations(icd11Version, newFoundation);
+        }
     }
 
 
