@@ -36,7 +36,9 @@ namespace OCT.ICD11
             }
             Directory.CreateDirectory(cacheFolder);
             var target = Path.Combine(cacheFolder, fileName);
-            File.Copy(source, target, true);
+            var download = target + "." + Guid.NewGuid().ToString("N");
+            File.Copy(source, download, true);
+            File.Move(download, target, true);
             return target;
         }
     }
