@@ -630,12 +630,14 @@ public class ServiceConfig
             }
 
             var oldFoundation = _historicalFoundations[icd11Version.versionIdentifier];
-            foreach (var oldOnt in oldFoundation.Linearizations.Cast<IOntology>().Append(oldFoundation))
+            foreach (var oldLin in oldFoundation.Linearizations)
             {
-                _linConfiguration.Remove(oldOnt as ILinearization ?? (ILinearization)null);
-                _ontConfiguration.Remove(oldOnt);
-                _cachedProperties.Remove(oldOnt);
+                _linConfiguration.Remove(oldLin);
+                _ontConfiguration.Remove(oldLin);
+                _cachedProperties.Remove(oldLin);
             }
+            _ontConfiguration.Remove(oldFoundation);
+            _cachedProperties.Remove(oldFoundation);
             OntToVersionId.Remove(oldFoundation);
 
             _historicalFoundations[icd11Version.versionIdentifier] = newFoundation;
