@@ -9,7 +9,7 @@ namespace AnalyticsCore;
 public class ICDAPISearchAnalyticsBundle
 {
     [ProtoMember(1)]
-    public List<MergedICDAPISearchAnalytics> AllAnalytics { get; }
+    public List<MergedICDAPISearchAnalytics> AllAnalytics { get; } = new List<MergedICDAPISearchAnalytics>();
     public ICDAPISearchAnalyticsBundle()
     {
 
