@@ -52,6 +52,15 @@ public class ApiFactory : WebApplicationFactory<Startup>
         Assert.Equal(System.Net.HttpStatusCode.OK, response.StatusCode);
         return JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
     }
+
+    public static string[] Strings(JsonElement e, string property) => e.GetProperty(property).EnumerateArray().Select(x => x.GetString()).ToArray();
+
+    /// <summary>The lines of the one analytics file in the folder, read while the API still writes it</summary>
+    public static string[] AnalyticsLines(string folder)
+    {
+        using var reader = new StreamReader(new FileStream(Directory.GetFiles(folder).Single(), FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+        return reader.ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(l => l.TrimEnd('\r')).ToArray();
+    }
 }
 
 /// <summary>One API with the default settings, shared by the tests of a class</summary>

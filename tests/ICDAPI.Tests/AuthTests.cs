@@ -112,9 +112,7 @@ public class AuthTests : IClassFixture<AuthApi>
         var client = await _api.SignedInClient();
         await ApiFactory.Json(await client.GetAsync("/icd/release/11/2024-01/mms/search?q=cholera"));
 
-        var file = Directory.GetFiles(AuthApi.AnalyticsFolder).Single();
-        using var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
-        var record = TextFileAnalyticsProcessor.CreateServersideAnalyticsFromTextFileRecord((await reader.ReadToEndAsync()).Split('\n')[0]);
+        var record = TextFileAnalyticsProcessor.CreateServersideAnalyticsFromTextFileRecord(ApiFactory.AnalyticsLines(AuthApi.AnalyticsFolder)[0]);
         Assert.Equal("icdapi-client", record.ICDAPIClientId);
         Assert.Equal("cholera", record.SearchText);
     }

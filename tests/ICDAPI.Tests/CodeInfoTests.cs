@@ -24,8 +24,6 @@ public class CodeInfoTests : IClassFixture<DefaultApi>
         Assert.Contains(message, JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement.GetString());
     }
 
-    private static string[] Uris(JsonElement e, string property) => e.GetProperty(property).EnumerateArray().Select(u => u.GetString()).ToArray();
-
     [Fact]
     public async Task StemCode()
     {
@@ -45,9 +43,9 @@ public class CodeInfoTests : IClassFixture<DefaultApi>
             Assert.Equal("2C61.0&XK8G/1A00&XS25", e.GetProperty("code").GetString());
             Assert.Equal("2C61.0", e.GetProperty("stemCode").GetString());
             Assert.Equal(Uri + "1000000203", e.GetProperty("stemId").GetString());
-            Assert.Equal(new[] { Uri + "257068234" }, Uris(e, "associatedWith"));
-            Assert.Equal(new[] { Uri + "1000000312" }, Uris(e, "laterality"));
-            Assert.Equal(new[] { Uri + "1000000304" }, Uris(e, "hasSeverity"));
+            Assert.Equal(new[] { Uri + "257068234" }, ApiFactory.Strings(e, "associatedWith"));
+            Assert.Equal(new[] { Uri + "1000000312" }, ApiFactory.Strings(e, "laterality"));
+            Assert.Equal(new[] { Uri + "1000000304" }, ApiFactory.Strings(e, "hasSeverity"));
         }
     }
 
@@ -56,7 +54,7 @@ public class CodeInfoTests : IClassFixture<DefaultApi>
     {
         var e = await Get(Mms + "2C61.0/XK8G%261A00?flexiblemode=true");
         Assert.Equal("2C61.0&XK8G/1A00", e.GetProperty("code").GetString());
-        Assert.Equal(new[] { Uri + "257068234" }, Uris(e, "associatedWith"));
+        Assert.Equal(new[] { Uri + "257068234" }, ApiFactory.Strings(e, "associatedWith"));
         // without flexible mode the swapped separators are an error
         await NotFound(Mms + "2C61.0/XK8G%261A00", "'XK8G' is an extension code");
     }
@@ -68,7 +66,7 @@ public class CodeInfoTests : IClassFixture<DefaultApi>
         Assert.Equal("2C61.Z&XK9K", e.GetProperty("code").GetString());
         Assert.Equal("2C61.Z", e.GetProperty("stemCode").GetString());
         Assert.Equal(Uri + "1000000202/unspecified", e.GetProperty("stemId").GetString());
-        Assert.Equal(new[] { Uri + "1000000313" }, Uris(e, "laterality"));
+        Assert.Equal(new[] { Uri + "1000000313" }, ApiFactory.Strings(e, "laterality"));
         // a leaf stem stays as it is
         Assert.Equal("1A00", (await Get(Mms + "1A00?convertToTerminalCodes=true")).GetProperty("code").GetString());
         Assert.Equal("2C61", (await Get(Mms + "2C61")).GetProperty("code").GetString());

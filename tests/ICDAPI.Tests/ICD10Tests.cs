@@ -18,22 +18,17 @@ public class ICD10Tests : IClassFixture<DefaultApi>
         return await ApiFactory.Json(await _api.Client(language).GetAsync(url));
     }
 
-    private static string[] Strings(JsonElement e, string property)
-    {
-        return e.GetProperty(property).EnumerateArray().Select(a => a.GetString()).ToArray();
-    }
-
     [Fact]
     public async Task ReleasesAndTopLevelOfARelease()
     {
         var all = await Get("/icd/release/10");
         Assert.Equal(R10, all.GetProperty("@id").GetString());
         Assert.Equal(R10 + "/2019", all.GetProperty("latestRelease").GetString());
-        Assert.Equal(new[] { R10 + "/2019", R10 + "/2016" }, Strings(all, "release"));
+        Assert.Equal(new[] { R10 + "/2019", R10 + "/2016" }, ApiFactory.Strings(all, "release"));
 
         var top = await Get("/icd/release/10/2019");
         Assert.Equal(R10 + "/2019", top.GetProperty("@id").GetString());
-        Assert.Equal(new[] { R10 + "/2019/I", R10 + "/2019/II" }, Strings(top, "child"));
+        Assert.Equal(new[] { R10 + "/2019/I", R10 + "/2019/II" }, ApiFactory.Strings(top, "child"));
         Assert.Equal("2019-01-01", top.GetProperty("releaseDate").GetString());
         Assert.Equal("2019", top.GetProperty("releaseId").GetString());
     }
@@ -44,10 +39,10 @@ public class ICD10Tests : IClassFixture<DefaultApi>
         var a00 = await Get("/icd/release/10/A00");
         Assert.Equal("Cholera", a00.GetProperty("title").GetProperty("@value").GetString());
         Assert.Equal(R10 + "/2019/A00", a00.GetProperty("latestRelease").GetString());
-        Assert.Equal(new[] { R10 + "/2019/A00", R10 + "/2016/A00" }, Strings(a00, "release"));
+        Assert.Equal(new[] { R10 + "/2019/A00", R10 + "/2016/A00" }, ApiFactory.Strings(a00, "release"));
 
         var a011 = await Get("/icd/release/10/A01.1");
-        Assert.Equal(new[] { R10 + "/2019/A01.1" }, Strings(a011, "release"));
+        Assert.Equal(new[] { R10 + "/2019/A01.1" }, ApiFactory.Strings(a011, "release"));
     }
 
     [Fact]
@@ -70,7 +65,7 @@ public class ICD10Tests : IClassFixture<DefaultApi>
         // a chapter: its parent is the release, its note and children are given
         var chapter = await Get("/icd/release/10/2019/I");
         Assert.Equal(R10 + "/2019", chapter.GetProperty("parent").GetString());
-        Assert.Equal(new[] { R10 + "/2019/A00-A09" }, Strings(chapter, "child"));
+        Assert.Equal(new[] { R10 + "/2019/A00-A09" }, ApiFactory.Strings(chapter, "child"));
         Assert.StartsWith("Use additional code", chapter.GetProperty("note").GetProperty("@value").GetString());
     }
 

@@ -113,9 +113,7 @@ public class SearchTests : IClassFixture<DefaultApi>
         Assert.Equal(HttpStatusCode.BadRequest, (await c.GetAsync(Mms + "search")).StatusCode);
         var r = await Get(c, Mms + "search?q=cholera");
 
-        var file = Assert.Single(Directory.GetFiles(folder, "searchtest*.txt"));
-        using var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
-        var rec = TextFileAnalyticsProcessor.CreateServersideAnalyticsFromTextFileRecord(Assert.Single(reader.ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries)).TrimEnd('\r'));
+        var rec = TextFileAnalyticsProcessor.CreateServersideAnalyticsFromTextFileRecord(Assert.Single(ApiFactory.AnalyticsLines(folder)));
         Assert.Equal(r.GetProperty("uniqueSearchId").GetGuid(), rec.UniqueSearchId);
         Assert.Equal(("cholera", "2024-01", "en", true), (rec.SearchText, rec.ICD11ReleaseId, rec.LanguageCode, rec.Found));
     }

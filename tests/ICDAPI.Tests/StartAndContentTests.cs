@@ -26,8 +26,6 @@ public class StartAndContentTests : IClassFixture<DefaultApi>, IClassFixture<Two
 
     private static string Value(JsonElement e, string property) => e.GetProperty(property).GetProperty("@value").GetString();
 
-    private static string[] Strings(JsonElement e, string property) => e.GetProperty(property).EnumerateArray().Select(x => x.GetString()).ToArray();
-
     [Theory]
     [InlineData("acceptLicense", "false", "Accept license is not provided")]
     [InlineData("include", "2099-01_en", "Invalid classification version provided in the include 2099-01")]
@@ -83,14 +81,14 @@ public class StartAndContentTests : IClassFixture<DefaultApi>, IClassFixture<Two
         var client = _two.Client();
         var top = await ApiFactory.Json(await client.GetAsync("/icd/entity"));
         Assert.Equal("2023-01", top.GetProperty("releaseId").GetString());
-        Assert.Contains("http://id.who.int/icd/entity/1435254666", Strings(top, "child"));
+        Assert.Contains("http://id.who.int/icd/entity/1435254666", ApiFactory.Strings(top, "child"));
         var top2024 = await ApiFactory.Json(await client.GetAsync("/icd/entity?releaseId=2024-01"));
         Assert.Equal("2024-01-21", top2024.GetProperty("releaseDate").GetString());
 
         var e = await ApiFactory.Json(await client.GetAsync("/icd/entity/1688127370?include=ancestor,descendant"));
         Assert.Equal("Intestinal infections due to Escherichia coli", Value(e, "title"));
-        Assert.Contains("http://id.who.int/icd/entity/1435254666", Strings(e, "ancestor"));
-        Assert.Contains("http://id.who.int/icd/entity/2000000001", Strings(e, "descendant"));
+        Assert.Contains("http://id.who.int/icd/entity/1435254666", ApiFactory.Strings(e, "ancestor"));
+        Assert.Contains("http://id.who.int/icd/entity/2000000001", ApiFactory.Strings(e, "descendant"));
         Assert.False((await ApiFactory.Json(await client.GetAsync("/icd/entity/1688127370"))).TryGetProperty("ancestor", out _));
 
         Assert.Equal(HttpStatusCode.BadRequest, (await client.GetAsync("/icd/entity/1688127370?include=child")).StatusCode);
@@ -105,21 +103,21 @@ public class StartAndContentTests : IClassFixture<DefaultApi>, IClassFixture<Two
         var client = _two.Client();
         var releases = await ApiFactory.Json(await client.GetAsync("/icd/release/11/mms"));
         Assert.Equal(Release + "2023-01/mms", releases.GetProperty("latestRelease").GetString());
-        Assert.Equal(new[] { Release + "2024-01/mms", Release + "2023-01/mms" }, Strings(releases, "release"));
+        Assert.Equal(new[] { Release + "2024-01/mms", Release + "2023-01/mms" }, ApiFactory.Strings(releases, "release"));
 
         var chapters = await ApiFactory.Json(await client.GetAsync("/icd/release/11/2024-01/mms"));
-        Assert.Equal(new[] { "1435254666", "1630407678", "1920852714" }.Select(id => Release + "2024-01/mms/" + id), Strings(chapters, "child"));
+        Assert.Equal(new[] { "1435254666", "1630407678", "1920852714" }.Select(id => Release + "2024-01/mms/" + id), ApiFactory.Strings(chapters, "child"));
 
         var cholera = await ApiFactory.Json(await client.GetAsync("/icd/release/11/2024-01/mms/257068234?include=ancestor"));
         Assert.Equal("1A00", cholera.GetProperty("code").GetString());
         Assert.Equal("http://id.who.int/icd/entity/257068234", cholera.GetProperty("source").GetString());
-        Assert.Contains(Release + "2024-01/mms/1435254666", Strings(cholera, "ancestor"));
+        Assert.Contains(Release + "2024-01/mms/1435254666", ApiFactory.Strings(cholera, "ancestor"));
         Assert.Equal("hasSeverity", cholera.GetProperty("postcoordinationScale")[0].GetProperty("axisName").GetString().Split('/').Last());
 
         var other = await ApiFactory.Json(await client.GetAsync("/icd/release/11/2024-01/mms/1688127370/other"));
         Assert.Equal("1A03.Y", other.GetProperty("code").GetString());
         var versions = await ApiFactory.Json(await client.GetAsync("/icd/release/11/mms/1688127370/unspecified"));
-        Assert.Equal(2, Strings(versions, "release").Length);
+        Assert.Equal(2, ApiFactory.Strings(versions, "release").Length);
 
         var lookup = await ApiFactory.Json(await client.GetAsync("/icd/release/11/2024-01/mms/lookup?foundationUri=http://id.who.int/icd/entity/2000000001"));
         Assert.Equal("1A03", lookup.GetProperty("code").GetString());
