@@ -121,31 +121,21 @@ namespace OCT.Base
     {
         public static string GetTitle(this IConcept c, Language lang) => c.GetPropertyValues("Title").FirstOrDefault()?.GetText(lang);
 
-        public static IEnumerable<IConcept> GetAncestors(this IConcept c)
-        {
-            var seen = new HashSet<IConcept>();
-            var todo = new Queue<IConcept>(c.Parents);
-            while (todo.Count > 0)
-            {
-                var p = todo.Dequeue();
-                if (seen.Add(p))
-                {
-                    foreach (var pp in p.Parents) todo.Enqueue(pp);
-                }
-            }
-            return seen;
-        }
+        public static IEnumerable<IConcept> GetAncestors(this IConcept c) => Reach(c, x => x.Parents);
 
-        public static IEnumerable<IConcept> GetDescendants(this IConcept c)
+        public static IEnumerable<IConcept> GetDescendants(this IConcept c) => Reach(c, x => x.Children);
+
+        /// <summary>The concepts reached from c by following next, breadth first, each once</summary>
+        private static IEnumerable<IConcept> Reach(IConcept c, Func<IConcept, IEnumerable<IConcept>> next)
         {
             var seen = new HashSet<IConcept>();
-            var todo = new Queue<IConcept>(c.Children);
+            var todo = new Queue<IConcept>(next(c));
             while (todo.Count > 0)
             {
-                var ch = todo.Dequeue();
-                if (seen.Add(ch))
+                var n = todo.Dequeue();
+                if (seen.Add(n))
                 {
-                    foreach (var cc in ch.Children) todo.Enqueue(cc);
+                    foreach (var m in next(n)) todo.Enqueue(m);
                 }
             }
             return seen;
