@@ -325,7 +325,7 @@ public class Startup
         if (Configuration.GetValue<bool>("warm-up-and-exit"))
         {
             Log.Information("Running in warmup mode. Finished initialization.Exiting");
-            appLifeTime.StopApplication();
+            appLifeTime.ApplicationStarted.Register(appLifeTime.StopApplication);
         }
 
         logger.LogInformation("Configure started");

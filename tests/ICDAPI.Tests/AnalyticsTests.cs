@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Json;
 using System.Net.Sockets;
-using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json;
 using AnalyticsCore;
@@ -60,7 +59,7 @@ public class AnalyticsTests : IDisposable
     {
         var folder = NewFolder(); // given as "~/<path from the content root>"
         File.WriteAllText(folder + "/older.txt", "x");
-        using var api = Api("~/" + Path.GetRelativePath(Root() + "/../../002_ICDAPI/src", folder));
+        using var api = Api("~/" + Path.GetRelativePath(ApiFactory.Root() + "/../../002_ICDAPI/src", folder));
         var response = await api.Client().GetAsync("/adisk");
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         Assert.Equal(new[] { CurrentFile(api), folder + "/older.txt" }.Order(), (await response.Content.ReadAsStringAsync()).Split("\r\n").Select(Path.GetFullPath).Order());
@@ -76,8 +75,6 @@ public class AnalyticsTests : IDisposable
         Assert.Equal(("cholera", "http://id.who.int/icd/entity/1435254666,abc"), (r.SearchText, r.SubtreeFilter));
     }
 
-    private static string Root([CallerFilePath] string here = "") => Path.GetDirectoryName(here);
-
     [Fact]
     public async Task StoppingPushesTheCurrentFileToBlobStorage()
     {
@@ -85,7 +82,7 @@ public class AnalyticsTests : IDisposable
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
-        using var azurite = Process.Start(Path.Combine(Root(), "../../node_modules/.bin/azurite-blob"),
+        using var azurite = Process.Start(Path.Combine(ApiFactory.Root(), "../../node_modules/.bin/azurite-blob"),
             $"--blobHost 127.0.0.1 --blobPort {port} --inMemoryPersistence --disableTelemetry --skipApiVersionCheck --silent");
         try
         {
