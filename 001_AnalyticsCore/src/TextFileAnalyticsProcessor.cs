@@ -57,7 +57,7 @@ public class TextFileAnalyticsProcessor : IAnalyticsProcessor, IDisposable
             instanceId = instanceId.Substring(0, Math.Min(10, instanceId.Length));
         }
 
-        string newFileName = fi.FullName + "_" + instanceId + "_" + fileCreationDate.ToString("yyyy-MM-dd-hhmm") + ".txt";
+        string newFileName = fi.FullName + "_" + instanceId + "_" + fileCreationDate.ToString("yyyy-MM-dd-HHmm") + ".txt";
         analyticsStream = new StreamWriter(newFileName, append: true, Encoding.UTF8);
         analyticsStream.AutoFlush = false;
         _currentFileName = newFileName;
@@ -93,6 +93,11 @@ public class TextFileAnalyticsProcessor : IAnalyticsProcessor, IDisposable
         if(serversideAnalytics?.SubtreeFilter != null)
         {
             serversideAnalytics.SubtreeFilter = serversideAnalytics.SubtreeFilter.Replace("\r", "").Replace("\n", "");
+        }
+
+        if(serversideAnalytics?.SearchText != null)
+        {
+            serversideAnalytics.SearchText = serversideAnalytics.SearchText.Replace("\r", " ").Replace("\n", " ").Replace("\t", " ");
         }
 
         try

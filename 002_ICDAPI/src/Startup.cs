@@ -362,6 +362,7 @@ public class Startup
                     "Authentication failed. The request must include a valid and non-expired bearer token in the Authorization header.\n";
                 if (request.Headers["Accept"].ToString().Contains("text/html"))
                 {
+                    response.ContentType = "text/html";
                     if (request.Path.StartsWithSegments("/icd/entity"))
                     {
                         string mmsUrl = null;
@@ -415,7 +416,6 @@ public class Startup
                     }
                 }
 
-                response.Headers.Add("Accept", "text/html");
                 await response.WriteAsync(s);
             }
             else if (response.StatusCode == (int)System.Net.HttpStatusCode.NotFound)

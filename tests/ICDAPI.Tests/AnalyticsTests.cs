@@ -55,6 +55,17 @@ public class AnalyticsTests : IDisposable
     }
 
     [Fact]
+    public void FileNameTellsAfternoonFromMorning()
+    {
+        // a time zone where it is now afternoon, so that a 12-hour clock would name the file as in the morning
+        var offset = (15 - DateTime.UtcNow.Hour + 24) % 24;
+        offset = offset > 12 ? offset - 24 : offset;
+        var folder = NewFolder();
+        Assert.Equal(0, ApiFactory.WarmUpAndExit($"Etc/GMT{-offset:+0;-0}", "--saveAnalytics=true", "--analyticsFolderName=" + folder).ExitCode);
+        Assert.InRange(int.Parse(Assert.Single(Directory.GetFiles(folder))[^8..^6]), 13, 23);
+    }
+
+    [Fact]
     public async Task AdiskListsTheAnalyticsFolder()
     {
         var folder = NewFolder(); // given as "~/<path from the content root>"

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net.Http.Headers;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
@@ -56,6 +57,26 @@ public class ApiFactory : WebApplicationFactory<Startup>
 
     /// <summary>The folder of the calling test file</summary>
     public static string Root([CallerFilePath] string here = "") => Path.GetDirectoryName(here);
+
+    /// <summary>
+    /// Runs the built program itself with warm-up-and-exit, as the README starts it, in its content root (port 0 binds a free port),
+    /// in the given time zone if one is given; gives its exit code and output
+    /// </summary>
+    public static (int ExitCode, string Output) WarmUpAndExit(string timeZone = null, params string[] more)
+    {
+        var start = new ProcessStartInfo("dotnet", [typeof(Startup).Assembly.Location, "--urls", "http://127.0.0.1:0", "--authorizationNotRequired=true",
+            "--acceptLicense=true", "--include=2023-01_en_mms", "--warm-up-and-exit=true", .. more])
+        { WorkingDirectory = Path.GetFullPath(Path.Combine(Root(), "../../002_ICDAPI/src")), RedirectStandardOutput = true };
+        start.Environment["ASPNETCORE_ENVIRONMENT"] = "container";
+        if (timeZone != null)
+        {
+            start.Environment["TZ"] = timeZone;
+        }
+        using var program = Process.Start(start);
+        var output = program.StandardOutput.ReadToEndAsync();
+        Assert.True(program.WaitForExit(120_000));
+        return (program.ExitCode, output.Result);
+    }
 
     public static string[] Strings(JsonElement e, string property) => e.GetProperty(property).EnumerateArray().Select(x => x.GetString()).ToArray();
 

@@ -76,6 +76,7 @@ public class AuthTests : IClassFixture<AuthApi>
         {
             var r = await browser.GetAsync(path);
             Assert.Equal(HttpStatusCode.Unauthorized, r.StatusCode);
+            Assert.Equal("text/html", r.Content.Headers.ContentType?.MediaType);
             return await r.Content.ReadAsStringAsync();
         }
         var both = await Html("/icd/entity/257068234");

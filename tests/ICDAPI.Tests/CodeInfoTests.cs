@@ -67,6 +67,8 @@ public class CodeInfoTests : IClassFixture<DefaultApi>
         Assert.Equal("2C61.Z", e.GetProperty("stemCode").GetString());
         Assert.Equal(Uri + "1000000202/unspecified", e.GetProperty("stemId").GetString());
         Assert.Equal(new[] { Uri + "1000000313" }, ApiFactory.Strings(e, "laterality"));
+        // and in a cluster given as extra route segments
+        Assert.Equal("2C61.Z&XK9K/1A00", (await Get(Mms + "2C61%26XK9K/1A00?convertToTerminalCodes=true")).GetProperty("code").GetString());
         // a leaf stem stays as it is
         Assert.Equal("1A00", (await Get(Mms + "1A00?convertToTerminalCodes=true")).GetProperty("code").GetString());
         Assert.Equal("2C61", (await Get(Mms + "2C61")).GetProperty("code").GetString());

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Net;
 using System.Text.Json;
 
@@ -40,16 +39,9 @@ public class StartAndContentTests : IClassFixture<DefaultApi>, IClassFixture<Two
     [Fact]
     public void WarmUpAndExitStopsOnItsOwn()
     {
-        // the built program itself, as the README starts it, in its content root; port 0 binds a free port
-        var start = new ProcessStartInfo("dotnet", [typeof(Startup).Assembly.Location, "--urls", "http://127.0.0.1:0", "--authorizationNotRequired=true",
-            "--acceptLicense=true", "--include=2023-01_en_mms", "--warm-up-and-exit=true"])
-        { WorkingDirectory = Path.GetFullPath(Path.Combine(ApiFactory.Root(), "../../002_ICDAPI/src")), RedirectStandardOutput = true };
-        start.Environment["ASPNETCORE_ENVIRONMENT"] = "container";
-        using var program = Process.Start(start);
-        var output = program.StandardOutput.ReadToEndAsync();
-        Assert.True(program.WaitForExit(120_000));
-        Assert.Equal(0, program.ExitCode);
-        Assert.Contains("Loading cloud_2023-01-23_release-mms_en", output.Result);
+        var (exitCode, output) = ApiFactory.WarmUpAndExit();
+        Assert.Equal(0, exitCode);
+        Assert.Contains("Loading cloud_2023-01-23_release-mms_en", output);
     }
 
     [Fact]

@@ -276,24 +276,24 @@ namespace ICDAPI.Controllers
         [ApiExplorerSettings(IgnoreApi = true)]
         [HttpGet("icd/release/11/{releaseId:minorversion}/{linearizationname}/codeinfo/{code}/{code2}")]
         public IActionResult GetCodeInfo2(string linearizationname, string releaseId, string code, 
-            string code2, bool flexiblemode = false)
+            string code2, bool flexiblemode = false, bool convertToTerminalCodes = false)
         {
-            return GetCodeInfo(linearizationname, releaseId, code + "/" + code2, flexiblemode);
+            return GetCodeInfo(linearizationname, releaseId, code + "/" + code2, flexiblemode, convertToTerminalCodes);
         }
         [ApiExplorerSettings(IgnoreApi = true)]
         [HttpGet("icd/release/11/{releaseId:minorversion}/{linearizationname}/codeinfo/{code}/{code2}/{code3}")]
         public IActionResult GetCodeInfo2(string linearizationname, string releaseId, string code, 
-            string code2, string code3, bool flexiblemode = false)
+            string code2, string code3, bool flexiblemode = false, bool convertToTerminalCodes = false)
         {
-            return GetCodeInfo(linearizationname, releaseId, code + "/" + code2 + "/" + code3, flexiblemode);
+            return GetCodeInfo(linearizationname, releaseId, code + "/" + code2 + "/" + code3, flexiblemode, convertToTerminalCodes);
         }
         [ApiExplorerSettings(IgnoreApi = true)]
         [HttpGet("icd/release/11/{releaseId:minorversion}/{linearizationname}/codeinfo/{code}/{code2}/{code3}/{code4}")]
         public IActionResult GetCodeInfo2(string linearizationname, string releaseId, string code, 
-            string code2, string code3, string code4, bool flexiblemode = false)
+            string code2, string code3, string code4, bool flexiblemode = false, bool convertToTerminalCodes = false)
         {
             return GetCodeInfo(linearizationname, releaseId, 
-                code + "/" + code2 + "/" + code3 + "/" + code4, flexiblemode);
+                code + "/" + code2 + "/" + code3 + "/" + code4, flexiblemode, convertToTerminalCodes);
         }
 
 
