@@ -194,17 +194,17 @@ public class TextFileAnalyticsProcessor : IAnalyticsProcessor, IDisposable
         {
             obj.UniqueSearchId = Guid.Parse(parts[1]);
             obj.CreationDateTime = DateTime.Parse(parts[2]);
-            obj.ClientIp = (parts[3]);
-            obj.ICDAPIClientId = (parts[4]);
-            obj.ContainerId = (parts[5]);
-            obj.ICD11ReleaseId = (parts[6]);
+            obj.ClientIp = parts[3];
+            obj.ICDAPIClientId = parts[4];
+            obj.ContainerId = parts[5];
+            obj.ICD11ReleaseId = parts[6];
             obj.ICD11ReleaseDate = DateTime.Parse(parts[7]);
             obj.APIVersion = Convert.ToByte(parts[8]);
-            obj.SearchText = (parts[9]);
-            obj.ChapterFiler = (parts[10]);
-            obj.SubtreeFilter = (parts[11]);
+            obj.SearchText = parts[9];
+            obj.ChapterFiler = parts[10];
+            obj.SubtreeFilter = parts[11];
             obj.FlexiSearchUsed = Convert.ToBoolean(parts[12]);
-            obj.LanguageCode = (parts[13]);
+            obj.LanguageCode = parts[13];
             obj.TimeTookInMs = Convert.ToDouble(parts[14]);
             obj.Found = Convert.ToBoolean(parts[15]);
             return obj;
@@ -231,7 +231,7 @@ public class TextFileAnalyticsProcessor : IAnalyticsProcessor, IDisposable
             obj.Code = parts[2];
             obj.URI = parts[3];
             obj.BestMatchingText = parts[4];
-            obj.SelectedSearchResultEntityType = (EntityTypeEnum)Enum.Parse(typeof(EntityTypeEnum), parts[5]);
+            obj.SelectedSearchResultEntityType = Enum.Parse<EntityTypeEnum>(parts[5]);
             obj.SourceApp = parts[6];
             return obj;
         }

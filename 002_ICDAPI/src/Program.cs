@@ -18,8 +18,7 @@ namespace ICDAPI
             ASCIIArtMessageToConsole();
             try
             {
-                var xx = CreateWebHostBuilder(args).Build();
-                xx.Run();
+                CreateWebHostBuilder(args).Build().Run();
             }
             catch (Exception ex)
             {
@@ -65,10 +64,10 @@ namespace ICDAPI
                 {
                     string websiteId = Environment.GetEnvironmentVariable("WEBSITE_INSTANCE_ID");
                     //LINUX file path nameing conversion
-                    string delim = $":";
+                    string delim = ":";
                     if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
                     {
-                        delim = $"__";
+                        delim = "__";
                     }
                     var fileElements = hostingContext.Configuration.AsEnumerable()
                         .Where(s => Regex.Match(s.Key, $"Serilog{delim}WriteTo{delim}[0-9]{delim}Name").Success)

@@ -299,8 +299,7 @@ public class ServiceConfig
             }
 
 
-            Task<HttpHelper.GetWebFileResult> b = HttpHelper.GetWebFileToLocalFolderAsync(_appConfig.GetValue("customVersionsUrl", "https://icdcdn.who.int/customversions/"), ApplicationCacheFolder, versionFN ?? "");
-            var r = b.Result;
+            var r = HttpHelper.GetWebFileToLocalFolderAsync(_appConfig.GetValue("customVersionsUrl", "https://icdcdn.who.int/customversions/"), ApplicationCacheFolder, versionFN).Result;
             _onlineVersionsChecked = true;
             if (r == HttpHelper.GetWebFileResult.FileDownloaded)
             {
@@ -347,7 +346,7 @@ public class ServiceConfig
 
     private (bool, string, string) GetVersionInfo(string clVer)
     {
-        if (_defaultVersions.ContainsKey((clVer)))
+        if (_defaultVersions.ContainsKey(clVer))
         {
             return (true, _defaultVersions[clVer].Item1, _defaultVersions[clVer].Item2);
         }
@@ -403,7 +402,7 @@ public class ServiceConfig
                 _icd11Foundation = InMemoryOntology.ProtoCreateFromSerialization(_defaultICD11Version.TheSource);
             }
 
-            OntToVersionId.Add(_icd11Foundation, (string)_defaultICD11Version.versionIdentifier);
+            OntToVersionId.Add(_icd11Foundation, _defaultICD11Version.versionIdentifier);
             _historicalFoundations.Add(_defaultICD11Version.versionIdentifier, _icd11Foundation);
 
 
@@ -413,14 +412,14 @@ public class ServiceConfig
         {
             if (ex.Message.StartsWith("Couldn't find"))
             {
-                Console.WriteLine("Couldn't find the classification " + (string)_defaultICD11Version.TheSource);
+                Console.WriteLine("Couldn't find the classification " + _defaultICD11Version.TheSource);
             }
             else
             {
-                Console.WriteLine("Error occurred loading the classification " + (string)_defaultICD11Version.TheSource);
+                Console.WriteLine("Error occurred loading the classification " + _defaultICD11Version.TheSource);
             }
 
-            Log.Fatal("Could not load ICD-11 " + (string)_defaultICD11Version.TheSource);
+            Log.Fatal("Could not load ICD-11 " + _defaultICD11Version.TheSource);
             throw;
         }
 
@@ -665,15 +664,15 @@ public class ServiceConfig
             return;
         }
 
-        foreach (var fallbackValue in _icd10Conf.languageSpecificInfo)
+        foreach (var languageInfo in _icd10Conf.languageSpecificInfo)
         {
-            var lang = Language.GetLanguage(fallbackValue.language);
+            var lang = Language.GetLanguage(languageInfo.language);
             if (lang == null)
             {
-                Serilog.Log.Error("Configuration uses an unknown language code " + fallbackValue.language);            
+                Serilog.Log.Error("Configuration uses an unknown language code " + languageInfo.language);            
                 continue;
             }
-            _icd10Versions.SetLocalizedTitle(lang, fallbackValue.longName);
+            _icd10Versions.SetLocalizedTitle(lang, languageInfo.longName);
         }
 
         string latestIcd10Ver = null;

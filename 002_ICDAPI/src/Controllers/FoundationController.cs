@@ -245,36 +245,36 @@ namespace ICDAPI.Controllers
 
              if(_analyticsProcessor != null)
              {
-                 ICDAPISearchAnalyticsServerSide apiSea = new ICDAPISearchAnalyticsServerSide();
+                 ICDAPISearchAnalyticsServerSide searchAnalytics = new ICDAPISearchAnalyticsServerSide();
 
-                 apiSea.UniqueSearchId = sr.UniqueSearchId;
-                 apiSea.CreationDateTime = DateTime.UtcNow;
-                 apiSea.ClientIp = "";
-                 apiSea.ContainerId = _serviceConfig.ContainerId;
-                 apiSea.ICDAPIClientId = User.Claims.Where(c => c.Type == "client_id").FirstOrDefault()?.Value;
-                 apiSea.ICD11ReleaseId = releaseId != null ? releaseId : "beta";
-                 apiSea.ICD11ReleaseDate = ont.Date;
-                 apiSea.APIVersion = APIVersion.MajorVersion;
-                 apiSea.SearchText = q;
-                 apiSea.ChapterFiler = chapterFilter;
+                 searchAnalytics.UniqueSearchId = sr.UniqueSearchId;
+                 searchAnalytics.CreationDateTime = DateTime.UtcNow;
+                 searchAnalytics.ClientIp = "";
+                 searchAnalytics.ContainerId = _serviceConfig.ContainerId;
+                 searchAnalytics.ICDAPIClientId = User.Claims.Where(c => c.Type == "client_id").FirstOrDefault()?.Value;
+                 searchAnalytics.ICD11ReleaseId = releaseId != null ? releaseId : "beta";
+                 searchAnalytics.ICD11ReleaseDate = ont.Date;
+                 searchAnalytics.APIVersion = APIVersion.MajorVersion;
+                 searchAnalytics.SearchText = q;
+                 searchAnalytics.ChapterFiler = chapterFilter;
 
                  if (subtreeFilters != null)
                  {
-                     apiSea.SubtreeFilter = String.Join(",", subtreeFilters);
+                     searchAnalytics.SubtreeFilter = String.Join(",", subtreeFilters);
                  }
 
-                 apiSea.FlexiSearchUsed = useFlexisearch;
-                 apiSea.LanguageCode = language2Use.LanguageCode;
-                 apiSea.TimeTookInMs = (end - start).TotalMilliseconds;
-                 apiSea.Found = sr.DestinationEntities.Any();
+                 searchAnalytics.FlexiSearchUsed = useFlexisearch;
+                 searchAnalytics.LanguageCode = language2Use.LanguageCode;
+                 searchAnalytics.TimeTookInMs = (end - start).TotalMilliseconds;
+                 searchAnalytics.Found = sr.DestinationEntities.Any();
 
                  if (_analyticsProcessor.AsyncImplementation)
                  {
-                     await _analyticsProcessor.ProcessServersideAnalyticsAsync(apiSea);
+                     await _analyticsProcessor.ProcessServersideAnalyticsAsync(searchAnalytics);
                  }
                  else
                  {
-                     _analyticsProcessor.ProcessServersideAnalytics(apiSea);
+                     _analyticsProcessor.ProcessServersideAnalytics(searchAnalytics);
                  }
              }
 

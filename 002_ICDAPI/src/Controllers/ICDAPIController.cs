@@ -29,15 +29,15 @@ namespace ICDAPI.Controllers
     {
         protected ServiceConfig _serviceConfig;
         protected ICDServiceSerializer _theServiceSerializer;
-        private StringSegment _aceptLanguageheader;
+        private StringSegment _acceptLanguageHeader;
 		private StringSegment _acceptHeader;
 
 		private StringSegment AcceptLanguageHeader
         {
             get {
-                    if (_aceptLanguageheader == null)
-                        _aceptLanguageheader = new StringSegment(HttpContext.Request.Headers[HeaderNames.AcceptLanguage]);
-                return _aceptLanguageheader;
+                    if (_acceptLanguageHeader == null)
+                        _acceptLanguageHeader = new StringSegment(HttpContext.Request.Headers[HeaderNames.AcceptLanguage]);
+                return _acceptLanguageHeader;
             }
         }
 

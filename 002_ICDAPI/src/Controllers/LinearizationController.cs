@@ -48,8 +48,8 @@ namespace ICDAPI.Controllers
         {
             if (linearizationname.ToLower() == "morbidity")
             {
-                string _path = "~/icd/release/11/mms";
-                return LocalRedirectPermanent(_path); 
+                string path = "~/icd/release/11/mms";
+                return LocalRedirectPermanent(path); 
             }
             var lin = _serviceConfig.GetMultiVersionICD11Linearization(linearizationname);
             if (lin == null)
@@ -68,8 +68,8 @@ namespace ICDAPI.Controllers
         {
             if (linearizationname.ToLower() == "morbidity")
             {
-                string _path = "~/icd/release/11/" + releaseId + "/mms" ;
-                return LocalRedirectPermanent(_path); 
+                string path = "~/icd/release/11/" + releaseId + "/mms" ;
+                return LocalRedirectPermanent(path); 
             }
             var lin = _serviceConfig.GetMultiVersionICD11Linearization(linearizationname);
             if (lin == null)
@@ -109,16 +109,16 @@ namespace ICDAPI.Controllers
         {
             if (linearizationname.ToLower() == "morbidity")
             {
-                string _path;
+                string path;
                 if (residual==null)
                 {
-                    _path = "~/icd/release/11/mms/" + id; 
+                    path = "~/icd/release/11/mms/" + id; 
                 }
                 else
                 {
-                    _path = "~/icd/release/11/mms/" + id + "/" + residual; 
+                    path = "~/icd/release/11/mms/" + id + "/" + residual; 
                 }
-                return LocalRedirectPermanent(_path); 
+                return LocalRedirectPermanent(path); 
             }
 
             var lin = _serviceConfig.GetMultiVersionICD11Linearization(linearizationname);
@@ -183,16 +183,16 @@ namespace ICDAPI.Controllers
         {
             if (linearizationname.ToLower() == "morbidity")
             {
-                string _path;
+                string path;
                 if (residual == null)
                 {
-                    _path = "~/icd/release/11/" + releaseId + "/mms/" + id; 
+                    path = "~/icd/release/11/" + releaseId + "/mms/" + id; 
                 }
                 else
                 {
-                    _path = $"~/icd/release/11/{releaseId}/mms/{id}/{residual}"; 
+                    path = $"~/icd/release/11/{releaseId}/mms/{id}/{residual}"; 
                 }
-                return LocalRedirectPermanent(_path); 
+                return LocalRedirectPermanent(path); 
             }
             var lin = _serviceConfig.GetMultiVersionICD11Linearization(linearizationname);
             if (lin == null)
@@ -372,11 +372,11 @@ namespace ICDAPI.Controllers
             }
             else
             {
-                var vat = PropertyValueValidityHelper.GetValidValues(propertiesToBeSearched,
+                var propertiesChecker = PropertyValueValidityHelper.GetValidValues(propertiesToBeSearched,
                     PropertyValueValidityHelper.PropertyTypeEnumForValidity.PropertiesToBeSearchedLinearization);
-                if (vat.flag)
+                if (propertiesChecker.flag)
                 {
-                    propertyValues = vat.processedItems;
+                    propertyValues = propertiesChecker.processedItems;
                 }
                 else
                 {
@@ -446,29 +446,29 @@ namespace ICDAPI.Controllers
                 sr.UniqueSearchId = Guid.NewGuid();
                 if (_analyticsProcessor!=null)
                 {
-                    ICDAPISearchAnalyticsServerSide sa = new ICDAPISearchAnalyticsServerSide();
-                    sa.UniqueSearchId = sr.UniqueSearchId;
-                    sa.CreationDateTime = DateTime.UtcNow;
-                    sa.ClientIp = "";
-                    sa.ContainerId = _serviceConfig.ContainerId;
-                    sa.ICDAPIClientId = User.Claims.Where(c => c.Type == "client_id")
+                    ICDAPISearchAnalyticsServerSide searchAnalytics = new ICDAPISearchAnalyticsServerSide();
+                    searchAnalytics.UniqueSearchId = sr.UniqueSearchId;
+                    searchAnalytics.CreationDateTime = DateTime.UtcNow;
+                    searchAnalytics.ClientIp = "";
+                    searchAnalytics.ContainerId = _serviceConfig.ContainerId;
+                    searchAnalytics.ICDAPIClientId = User.Claims.Where(c => c.Type == "client_id")
                         .FirstOrDefault()?.Value; 
-                    sa.ICD11ReleaseId = releaseId;
-                    sa.ICD11ReleaseDate = rel.Date;
-                    sa.APIVersion = APIVersion.MajorVersion;
-                    sa.SearchText = q;
-                    sa.ChapterFiler = chapterFilter;
-                    sa.FlexiSearchUsed = useFlexisearch;
-                    sa.LanguageCode = l.LanguageCode;
-                    sa.TimeTookInMs = (searchPerformanceEnds - searchPerformanceStart).TotalMilliseconds;
-                    sa.Found = sr.DestinationEntities.Any();
-                    if (_analyticsProcessor.AsyncImplementation == true)
+                    searchAnalytics.ICD11ReleaseId = releaseId;
+                    searchAnalytics.ICD11ReleaseDate = rel.Date;
+                    searchAnalytics.APIVersion = APIVersion.MajorVersion;
+                    searchAnalytics.SearchText = q;
+                    searchAnalytics.ChapterFiler = chapterFilter;
+                    searchAnalytics.FlexiSearchUsed = useFlexisearch;
+                    searchAnalytics.LanguageCode = l.LanguageCode;
+                    searchAnalytics.TimeTookInMs = (searchPerformanceEnds - searchPerformanceStart).TotalMilliseconds;
+                    searchAnalytics.Found = sr.DestinationEntities.Any();
+                    if (_analyticsProcessor.AsyncImplementation)
                     {
-                        await _analyticsProcessor.ProcessServersideAnalyticsAsync(sa);
+                        await _analyticsProcessor.ProcessServersideAnalyticsAsync(searchAnalytics);
                     }
                     else
                     {
-                        _analyticsProcessor.ProcessServersideAnalytics(sa);
+                        _analyticsProcessor.ProcessServersideAnalytics(searchAnalytics);
                     }
                 }
                 return Ok(sr);
@@ -569,18 +569,18 @@ namespace ICDAPI.Controllers
                 }
 
                 var doris = _dorisEngines[releaseId];
-                var para = new DeathCertificateStandard();
+                var deathCertificate = new DeathCertificateStandard();
 
-                para.AdministrativeData = new AdministrativeData { Sex = sex, EstimatedAge = estimatedAge, DateBirth = dateBirth,DateDeath = dateDeath };
+                deathCertificate.AdministrativeData = new AdministrativeData { Sex = sex, EstimatedAge = estimatedAge, DateBirth = dateBirth,DateDeath = dateDeath };
 
-                para.MaternalDeath = new MaternalDeath
+                deathCertificate.MaternalDeath = new MaternalDeath
                 {
                     TimeFromPregnancy = maternalDeathTimeFromPregnancy,
                     WasPregnant = maternalDeathWasPregnant,
                     PregnancyContribute = maternalDeathPregnancyContribute
                 };
 
-                para.MannerOfDeath = new MannerOfDeathStandard
+                deathCertificate.MannerOfDeath = new MannerOfDeathStandard
                 {
                     MannerOfDeath = mannerOfDeath,
                     DateOfExternalCauseOrPoisoning = mannerOfDeathDateOfExternalCauseOrPoisoning,
@@ -588,16 +588,16 @@ namespace ICDAPI.Controllers
                     PlaceOfOccuranceExternalCause = mannerOfDeathPlaceOfOccuranceExternalCause
                 };
 
-                para.Surgery = new Surgery
+                deathCertificate.Surgery = new Surgery
                 {
                     WasPerformed = surgeryWasPerformed,
                     Date = surgeryDate,
                     Reason = surgeryReason
                 };
 
-                para.Autopsy = new Autopsy { WasRequested = autopsyWasRequested, Findings = autopsyFindings };
+                deathCertificate.Autopsy = new Autopsy { WasRequested = autopsyWasRequested, Findings = autopsyFindings };
 
-                para.FetalOrInfantDeath = new FetalOrInfantDeath
+                deathCertificate.FetalOrInfantDeath = new FetalOrInfantDeath
                 {
                     MultiplePregnancy = fetalOrInfantDeathMultiplePregnancy,
                     Stillborn = fetalOrInfantDeathStillborn,
@@ -609,42 +609,42 @@ namespace ICDAPI.Controllers
                 };
 
 
-                para.Part1 = new List<Line>();
+                deathCertificate.Part1 = new List<Line>();
 
                 if (!string.IsNullOrWhiteSpace(causeOfDeathCodeA) || !string.IsNullOrWhiteSpace(causeOfDeathUriA))
                 {
                     var l = new Line(causeOfDeathCodeA, causeOfDeathUriA, null, intervalA);
-                    para.Part1.Add(l);
+                    deathCertificate.Part1.Add(l);
                 }
 
                 if (!string.IsNullOrWhiteSpace(causeOfDeathCodeB) || !string.IsNullOrWhiteSpace(causeOfDeathUriB))
                 {
                     var l = new Line(causeOfDeathCodeB, causeOfDeathUriB, null, intervalB);
-                    para.Part1.Add(l);
+                    deathCertificate.Part1.Add(l);
                 }
 
                 if (!string.IsNullOrWhiteSpace(causeOfDeathCodeC) || !string.IsNullOrWhiteSpace(causeOfDeathUriC))
                 {
                     var l = new Line(causeOfDeathCodeC, causeOfDeathUriC, null, intervalC);
-                    para.Part1.Add(l);
+                    deathCertificate.Part1.Add(l);
                 }
 
                 if (!string.IsNullOrWhiteSpace(causeOfDeathCodeD) || !string.IsNullOrWhiteSpace(causeOfDeathUriD))
                 {
                     var l = new Line(causeOfDeathCodeD, causeOfDeathUriD, null, intervalD);
-                    para.Part1.Add(l);
+                    deathCertificate.Part1.Add(l);
                 }
 
                 if (!string.IsNullOrWhiteSpace(causeOfDeathCodeE) || !string.IsNullOrWhiteSpace(causeOfDeathUriE))
                 {
                     var l = new Line(causeOfDeathCodeE, causeOfDeathUriE, null, intervalE);
-                    para.Part1.Add(l);
+                    deathCertificate.Part1.Add(l);
                 }
 
                 if (causeOfDeathCodePart2 != null && causeOfDeathCodePart2 != "")
                 {
-                    para.Part2 = new Line();
-                    para.Part2.AddConditions(causeOfDeathCodePart2, causeOfDeathUriPart2, null);
+                    deathCertificate.Part2 = new Line();
+                    deathCertificate.Part2.AddConditions(causeOfDeathCodePart2, causeOfDeathUriPart2, null);
 
                 }
 
@@ -653,18 +653,18 @@ namespace ICDAPI.Controllers
                 {
                     return NotFound("Not available in the requested language");
                 }
-                doris.Compile(para, true,false,true,lang.LanguageCode);
+                doris.Compile(deathCertificate, true,false,true,lang.LanguageCode);
 
                 var result = new UnderlyingCauseOfDeath()
                 {
-                    StemCode = para.UCComputed.UC.Code,
-                    Code = para.UCComputed.UCComplete.Code,
-                    StemURI = para.UCComputed.UC.LinearizationURI,
-                    URI = para.UCComputed.UCComplete.LinearizationURI,
-                    Reject = para.UCComputed.Reject.Value,
-                    Report = para.UCComputed.Report,
-                    Error = para.UCComputed.Errors,
-                    Warning = para.UCComputed.Warnings
+                    StemCode = deathCertificate.UCComputed.UC.Code,
+                    Code = deathCertificate.UCComputed.UCComplete.Code,
+                    StemURI = deathCertificate.UCComputed.UC.LinearizationURI,
+                    URI = deathCertificate.UCComputed.UCComplete.LinearizationURI,
+                    Reject = deathCertificate.UCComputed.Reject.Value,
+                    Report = deathCertificate.UCComputed.Report,
+                    Error = deathCertificate.UCComputed.Errors,
+                    Warning = deathCertificate.UCComputed.Warnings
                 };
 
                 return Ok(result);

@@ -23,9 +23,9 @@ namespace ICDAPI.Middleware
 
             _next = next;
 
-            foreach(var iss in configuration.GetSection("apiMinorVersions").GetChildren())
+            foreach(var minorVersion in configuration.GetSection("apiMinorVersions").GetChildren())
             {
-                _majorToMinorMap.Add(iss.Key, iss.Value);
+                _majorToMinorMap.Add(minorVersion.Key, minorVersion.Value);
             }
            
         }
@@ -38,11 +38,11 @@ namespace ICDAPI.Middleware
         public async Task InvokeAsync(HttpContext context, APIVersion version)
         {
 
-            string validVersion = context.Request.Headers["API-Version"].FirstOrDefault();
+            string requestedVersion = context.Request.Headers["API-Version"].FirstOrDefault();
 
-            if (IsValidAPIVersion(validVersion))
+            if (IsValidAPIVersion(requestedVersion))
             {
-                version.TheVersionString = validVersion;
+                version.TheVersionString = requestedVersion;
 
                 // Dont remove the next 2 lines or break them into multiple lines under any circumstances
             context.Response.Headers.Add("API-Version", _majorToMinorMap[version.TheVersionString]);
@@ -52,11 +52,11 @@ namespace ICDAPI.Middleware
 
 
             }
-            else if (validVersion != null)
+            else if (requestedVersion != null)
             {
                 context.Response.StatusCode = 404;
 
-                if (validVersion == "v1")
+                if (requestedVersion == "v1")
                 {
                     await context.Response.WriteAsync("'v1' of the ICD-API is deprecated.");
                 }

@@ -15,7 +15,7 @@ namespace ICDAPI.Models
 
         public PropertyCardinalities PropertyCardinality { get; set; }
 
-        private static Dictionary<string, string> _propertyMapper1 = new Dictionary<string, string> { 
+        private static Dictionary<string, string> _longRDFPropertyNames = new Dictionary<string, string> { 
             {"definition","http://www.w3.org/2004/02/skos/core#definition"},
             {"parent","http://www.w3.org/2004/02/skos/core#broaderTransitive"},
             {"child","http://www.w3.org/2004/02/skos/core#narrowerTransitive"},
@@ -23,7 +23,7 @@ namespace ICDAPI.Models
             {"synonym","http://www.w3.org/2004/02/skos/core#altLabel"},
         };
 
-        private static Dictionary<string, string> _propertyMapper2 = new Dictionary<string, string> {
+        private static Dictionary<string, string> _shortRDFPropertyNames = new Dictionary<string, string> {
             {"definition","skos:definition"},
             {"parent","skos:broaderTransitive"},
             {"child","skos:narrowerTransitive"},
@@ -33,9 +33,9 @@ namespace ICDAPI.Models
 
         public static string GetLongRDFPropertyName(string schemaBase, string property)
         {
-            if (_propertyMapper1.ContainsKey(property))
+            if (_longRDFPropertyNames.ContainsKey(property))
             {
-                return _propertyMapper1[property];
+                return _longRDFPropertyNames[property];
             }
             else
             {
@@ -45,9 +45,9 @@ namespace ICDAPI.Models
 
         public string GetShortRDFPropertyName()
         {
-            if (_propertyMapper2.ContainsKey(Property))
+            if (_shortRDFPropertyNames.ContainsKey(Property))
             {
-                return _propertyMapper2[Property];
+                return _shortRDFPropertyNames[Property];
             }
             else
             {

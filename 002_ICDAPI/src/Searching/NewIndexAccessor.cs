@@ -124,8 +124,7 @@ namespace ICDAPI.Searching
 
                 var fullyQualifiedFile = $"{indFileNamePart}_foundation-{codeString}_{lang.LanguageCode}_{SingleIndex.SerializationFormatVersion}.pbf{extension}";
                 Serilog.Log.Information("loading "+fullyQualifiedFile);
-                var result = ICD11RelatedExtensions.CreateIndexFromCloudUsingFileNameAsync(fullyQualifiedFile, _serviceConfig.ApplicationCacheFolder).Result;
-                ind = result;
+                ind = ICD11RelatedExtensions.CreateIndexFromCloudUsingFileNameAsync(fullyQualifiedFile, _serviceConfig.ApplicationCacheFolder).Result;
             }
             return ind;
         }
