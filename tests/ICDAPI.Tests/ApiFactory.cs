@@ -66,7 +66,7 @@ public class ApiFactory : WebApplicationFactory<Startup>
     {
         var start = new ProcessStartInfo("dotnet", [typeof(Startup).Assembly.Location, "--urls", "http://127.0.0.1:0", "--authorizationNotRequired=true",
             "--acceptLicense=true", "--include=2023-01_en_mms", "--warm-up-and-exit=true", .. more])
-        { WorkingDirectory = Path.GetFullPath(Path.Combine(Root(), "../../002_ICDAPI/src")), RedirectStandardOutput = true };
+        { WorkingDirectory = Path.GetFullPath(Path.Combine(Root(), "../../ICDAPI/src")), RedirectStandardOutput = true };
         start.Environment["ASPNETCORE_ENVIRONMENT"] = "container";
         if (timeZone != null)
         {
