@@ -70,7 +70,7 @@ public class AnalyticsTests : IDisposable
     {
         var folder = NewFolder(); // given as "~/<path from the content root>"
         File.WriteAllText(folder + "/older.txt", "x");
-        using var api = Api("~/" + Path.GetRelativePath(ApiFactory.Root() + "/../../ICDAPI/src", folder));
+        using var api = Api("~/" + Path.GetRelativePath(ApiFactory.ContentRoot(), folder));
         var response = await api.Client().GetAsync("/adisk");
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         Assert.Equal(new[] { CurrentFile(api), folder + "/older.txt" }.Order(), (await response.Content.ReadAsStringAsync()).Split("\r\n").Select(Path.GetFullPath).Order());

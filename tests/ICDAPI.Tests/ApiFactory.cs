@@ -58,6 +58,9 @@ public class ApiFactory : WebApplicationFactory<Startup>
     /// <summary>The folder of the calling test file</summary>
     public static string Root([CallerFilePath] string here = "") => Path.GetDirectoryName(here);
 
+    /// <summary>The API's content root, as `dotnet run --project ICDAPI/src` has it</summary>
+    public static string ContentRoot() => Path.GetFullPath(Path.Combine(Root(), "../../ICDAPI/src"));
+
     /// <summary>
     /// Runs the built program itself with warm-up-and-exit, as the README starts it, in its content root (port 0 binds a free port),
     /// in the given time zone if one is given; gives its exit code and output
@@ -66,7 +69,7 @@ public class ApiFactory : WebApplicationFactory<Startup>
     {
         var start = new ProcessStartInfo("dotnet", [typeof(Startup).Assembly.Location, "--urls", "http://127.0.0.1:0", "--authorizationNotRequired=true",
             "--acceptLicense=true", "--include=2023-01_en_mms", "--warm-up-and-exit=true", .. more])
-        { WorkingDirectory = Path.GetFullPath(Path.Combine(Root(), "../../ICDAPI/src")), RedirectStandardOutput = true };
+        { WorkingDirectory = ContentRoot(), RedirectStandardOutput = true };
         start.Environment["ASPNETCORE_ENVIRONMENT"] = "container";
         if (timeZone != null)
         {
